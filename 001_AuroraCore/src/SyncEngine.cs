@@ -112,7 +112,8 @@ public sealed class SyncEngine
             // 4) Write local state.
             SaveState(new SyncState
             {
-                PackVersion = manifest.PackVersion
+                PackVersion = manifest.PackVersion,
+                InstalledFiles = manifest.Files.Select(f => Norm(f.Path)).ToList()
             });
 
             prog.Status = "Up to date";
