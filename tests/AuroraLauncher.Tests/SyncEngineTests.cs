@@ -16,8 +16,8 @@ public sealed class SyncEngineTests : IDisposable
 
     private string GamePath(string rel) => Path.Combine(_game, rel);
 
-    private ModFile Serve(string rel, string content, FileCategory category = FileCategory.Plugin) =>
-        new() { Path = rel, Sha256 = _server.Put(rel, content), Size = content.Length, Category = category };
+    private ModFile Serve(string rel, string content) =>
+        new() { Path = rel, Sha256 = _server.Put(rel, content), Size = content.Length };
 
     [Fact]
     public async Task Sync_downloads_missing_repairs_altered_and_removes_unlisted_plugins()
@@ -31,7 +31,7 @@ public sealed class SyncEngineTests : IDisposable
             {
                 Serve("BepInEx/plugins/Missing.dll", "missing plugin"),
                 Serve("BepInEx/plugins/Altered.dll", "server plugin"),
-                Serve("BepInEx/config/Right.cfg", "right config", FileCategory.Config),
+                Serve("BepInEx/config/Right.cfg", "right config"),
             }
         };
         File.WriteAllText(Path.Combine(_server.Root, "manifest.json"), JsonSerializer.Serialize(manifest, Json.Options));
