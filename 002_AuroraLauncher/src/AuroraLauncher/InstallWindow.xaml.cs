@@ -173,10 +173,15 @@ namespace AuroraLauncher
 
             try
             {
-                var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
-                    browserExecutableFolder: browserExecutableFolder,
-                    userDataFolder: userDataFolder);
-                await WebViewControl.EnsureCoreWebView2Async(environment);
+                // A retry keeps the already initialized control, because a new environment on it
+                // would throw.
+                if (WebViewControl.CoreWebView2 == null)
+                {
+                    var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
+                        browserExecutableFolder: browserExecutableFolder,
+                        userDataFolder: userDataFolder);
+                    await WebViewControl.EnsureCoreWebView2Async(environment);
+                }
             }
             catch (Exception ex)
             {
@@ -192,11 +197,12 @@ namespace AuroraLauncher
 
             // Applied after EnsureCoreWebView2Async, because CoreWebView2 is only available once
             // initialization has finished.
-            WebViewControl.CoreWebView2.Settings.AreDevToolsEnabled = false;
+            WebViewControl.CoreWebView2!.Settings.AreDevToolsEnabled = false;
             WebViewControl.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
 
             WebViewControl.NavigationCompleted += WebViewControl_NavigationCompleted;
-            WebViewControl.Source = new Uri(TargetUrl);
+            // Navigate loads the page again on a retry, where Source already holds TargetUrl.
+            WebViewControl.CoreWebView2.Navigate(TargetUrl);
         }
 
         private void WebViewControl_NavigationCompleted(object? sender,
