@@ -1,7 +1,7 @@
 #:project ../src/Metin2Launcher/Metin2Launcher.csproj
 #:property PublishAot=false
 // Checks the game server and patches the client folder from a launcher config:
-//   dotnet run 002_AuroraLauncher/examples/PatchClient.cs -- launcher.json
+//   dotnet run examples/PatchClient.cs -- launcher.json
 using System.Text.Json;
 using Metin2Launcher.Models;
 using Metin2Launcher.Services;

@@ -1,7 +1,7 @@
-#:project ../src/Aurora.Core.csproj
+#:project ../src/Aurora.Core/Aurora.Core.csproj
 #:property PublishAot=false
 // Syncs a modpack into a Valheim folder:
-//   dotnet run 001_AuroraCore/examples/SyncModpack.cs -- [manifest-url] [game-folder]
+//   dotnet run examples/SyncModpack.cs -- [manifest-url] [game-folder]
 using Aurora.Core;
 
 var url = args.Length > 0 ? args[0] : AppConfig.ManifestUrl;
