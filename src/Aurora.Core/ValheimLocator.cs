@@ -16,7 +16,7 @@ public static class ValheimLocator
     }
 
     public static bool IsValheimRoot(string? path) =>
-        !string.IsNullOrWhiteSpace(path) && File.Exists(Path.Combine(path, "valheim.exe"));
+        !string.IsNullOrWhiteSpace(path) && File.Exists(Path.Combine(path, AppConfig.GameExeName));
 
     public static IEnumerable<string> GetSteamLibraryPaths()
     {
